@@ -15,7 +15,7 @@ public sealed class UninstallTests : IDisposable {
         root = Path.Combine(home, ".local", "share", "Programs", "VGuard"); exe = Path.Combine(root, "Uninstall.exe");
         report = Path.Combine(home, ".local", "share", "VGuard", "diagnostics", "installer-error.txt");
         key = Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", "uninstall", "vguard");
-        Assert.Equal(0, Exit(Start("sh", Path.Combine(Here, "..", "..", "..", "..", "stubs", "install.sh") + "\" \"" + Path.Combine(Here, "Uninstall.exe"))));
+        Assert.Equal(0, Exit(Start("sh", Path.Combine(Here, "..", "..", "..", "..", "stubs", "install.sh"), "\"" + Path.Combine(Here, "Uninstall.exe") + "\"")));
     }
     public void Dispose() { Directory.Delete(home, true); Directory.Delete(temp, true); }
     static string Folder() { string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")); Directory.CreateDirectory(path); return path; }
@@ -29,11 +29,10 @@ public sealed class UninstallTests : IDisposable {
     static bool Until(Func<bool> done) { for (int i = 0; i < 100 && !done(); i++) Thread.Sleep(100); return done(); }
     static void Press(string key) {
         string window = "";
-        for (int i = 0; i < 100 && window == ""; i++) {
-            Thread.Sleep(100);
-            using (Process search = Process.Start(new ProcessStartInfo("xdotool", "search --name ^V-GUARD$") { UseShellExecute = false, RedirectStandardOutput = true })) window = search.StandardOutput.ReadToEnd().Trim();
-        }
-        Assert.NotEqual("", window); Process.Start("xdotool", "key --window " + window.Split('\n')[0] + " " + key).WaitForExit();
+        Assert.True(Until(() => {
+            using (Process search = Process.Start(new ProcessStartInfo("xdotool", "search --name ^V-GUARD$") { UseShellExecute = false, RedirectStandardOutput = true })) return (window = search.StandardOutput.ReadToEnd().Trim()) != "";
+        }));
+        Process.Start("xdotool", "key --window " + window.Split('\n')[0] + " " + key).WaitForExit();
     }
     void Refused(string path, string args, string message) {
         File.Delete(report); Assert.Equal(1, Exit(Start("mono", path, args)));
@@ -58,11 +57,12 @@ public sealed class UninstallTests : IDisposable {
 
     [Fact] public void CleanupRefusesEntriesOutsideRootAndKeepsAnotherInstallsKey() {
         string copy = Path.Combine(temp, "VGuard-Uninstall.exe"); File.Copy(exe, copy);
+        string manifest = Path.Combine(root, ".vguard-manifest.json"), installed = File.ReadAllText(manifest);
         foreach (string entry in new[] { "../x", "/tmp/x", "C:x" }) {
-            File.WriteAllText(Path.Combine(root, ".vguard-manifest.json"), "{\"Uninstall.exe\":\"\",\"" + entry + "\":\"\"}");
+            File.WriteAllText(manifest, "{\"Uninstall.exe\":\"\",\"" + entry + "\":\"\"}");
             Refused(copy, "--cleanup", "InvalidDataException: ");
         }
-        File.WriteAllText(Path.Combine(root, ".vguard-manifest.json"), "{\"Uninstall.exe\":\"\",\"VGuard.exe\":\"\",\"data/settings.json\":\"\"}");
+        File.WriteAllText(manifest, installed);
         string values = Path.Combine(key, "values.xml"); File.WriteAllText(values, File.ReadAllText(values).Replace(root, home));
         Assert.Equal(0, Exit(Start("mono", copy, "--cleanup")));
         Assert.False(Directory.Exists(root)); Assert.True(File.Exists(values));
