@@ -26,7 +26,7 @@ public sealed class UninstallTests : IDisposable {
     }
     static int Exit(Process process) { using (process) { Assert.True(process.WaitForExit(30000)); return process.ExitCode; } }
     // The cleanup copy runs after the launcher has exited, so its effect is polled for.
-    static bool Until(Func<bool> done) { for (int i = 0; i < 100 && !done(); i++) Thread.Sleep(100); return done(); }
+    static bool Until(Func<bool> done) { for (int i = 0; !done(); i++) { if (i == 100) return false; Thread.Sleep(100); } return true; }
     static void Press(string key) {
         string window = "";
         Assert.True(Until(() => {
